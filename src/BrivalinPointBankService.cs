@@ -219,7 +219,7 @@ namespace Brivalin
 
         /// <summary>
         /// The platform entry point for redeeming points. Any failure while building the order,
-        /// such as null items, pricing or catalog data, ends here as PROCESS_FAILURE.
+        /// such as null items or catalog data, ends here as PROCESS_FAILURE.
         /// </summary>
         public RedeemPointsSearchResult RedeemPoints(ImplementationDataObject data)
         {
@@ -611,10 +611,8 @@ namespace Brivalin
                 // Process ReturnPoints for a valid request
                 if (isValid)
                 {
-                    // originalTransactionReferenceCode is optional in validation. When it is null,
-                    // Convert.ToInt64 yields a redemptionId of 0. When it is an empty string,
-                    // Convert.ToInt64 throws FormatException, which the public wrapper reports as
-                    // PROCESS_FAILURE.
+                    // originalTransactionReferenceCode is optional in validation. When it is null
+                    // or empty, the builder sends a redemptionId of 0.
                     returnAdjustment request = BuildReturnPointsRequest(searchOptions);
                     searchResult = ProcessReturnPointsResponse(request, searchOptions);
                 }
@@ -1254,8 +1252,8 @@ namespace Brivalin
 
                 if (request.participantIdentity.accountParms != null && request.participantIdentity.accountParms.Count > 0)
                 {
-                    // The last parameter named "ProxyId" sets userId. A later parameter with a
-                    // null name resets userId to empty, even if a ProxyId came earlier. With no
+                    // The last parameter named "ProxyId" sets userId. A parameter with a null
+                    // name sets userId to empty only if no ProxyId came before it. With no
                     // parameters, userId stays unset.
                     foreach (AccountParm accountParameter in request.participantIdentity.accountParms)
                     {
@@ -1266,7 +1264,7 @@ namespace Brivalin
                                 rewardBrivalin.userId = accountParameter.parmValue;
                             }
                         }
-                        else
+                        else if (rewardBrivalin.userId == null)
                         {
                             rewardBrivalin.userId = string.Empty;
                         }
@@ -1284,11 +1282,10 @@ namespace Brivalin
                 {
                     // This counts the items on the same line that carry a "POINTS" component. The
                     // match here is case-sensitive, unlike the ToUpper match used when summing.
-                    // The query dereferences pricingInformation.billableComponents and
-                    // itemInformation on every item, so any item without them throws. The
-                    // exception reaches the public wrapper as PROCESS_FAILURE.
+                    // An item without pricingInformation.billableComponents counts as having no
+                    // points.
                     var orderItemsGroupedByCount = from ita in request.redemptionDetails.items
-                                                   where ita.pricingInformation.billableComponents.Any(bc => bc.componentValueType == "POINTS")
+                                                   where ita.pricingInformation != null && ita.pricingInformation.billableComponents != null && ita.pricingInformation.billableComponents.Any(bc => bc.componentValueType == "POINTS")
                                                    && ita.itemInformation.orderItemLineNumber == item.itemInformation.orderItemLineNumber
                                                    group 1 by ita.itemInformation.orderItemLineNumber into grouped
                                                    select new { lineItemCount = grouped.Count() };
@@ -1310,7 +1307,7 @@ namespace Brivalin
                     {
                         // On a line that has points somewhere, only an item with points may
                         // represent it.
-                        if (!item.pricingInformation.billableComponents.Any(bc => bc.componentValueType == "POINTS"))
+                        if (item.pricingInformation == null || item.pricingInformation.billableComponents == null || !item.pricingInformation.billableComponents.Any(bc => bc.componentValueType == "POINTS"))
                             continue;
 
                         if (distinctOrderItemLineNoList.Any(vl => vl == item.itemInformation.orderItemLineNumber))
@@ -1436,11 +1433,9 @@ namespace Brivalin
                 // Duplicate Points for the Same OrderLineNo
                 foreach (Item item in request.cancelDetails.items)
                 {
-                    // This is the same per-line grouping as in redemption. Every item must have
-                    // pricingInformation.billableComponents and itemInformation, or the query
-                    // throws.
+                    // This is the same per-line grouping as in redemption.
                     var orderItemsGroupedByCount = from ita in request.cancelDetails.items
-                                                   where ita.pricingInformation.billableComponents.Any(bc => bc.componentValueType == "POINTS")
+                                                   where ita.pricingInformation != null && ita.pricingInformation.billableComponents != null && ita.pricingInformation.billableComponents.Any(bc => bc.componentValueType == "POINTS")
                                                    && ita.itemInformation.orderItemLineNumber == item.itemInformation.orderItemLineNumber
                                                    group 1 by ita.itemInformation.orderItemLineNumber into grouped
                                                    select new { lineItemCount = grouped.Count() };
@@ -1460,7 +1455,7 @@ namespace Brivalin
                     }
                     else
                     {
-                        if (!item.pricingInformation.billableComponents.Any(bc => bc.componentValueType == "POINTS"))
+                        if (item.pricingInformation == null || item.pricingInformation.billableComponents == null || !item.pricingInformation.billableComponents.Any(bc => bc.componentValueType == "POINTS"))
                             continue;
 
                         if (distinctOrderItemLineNoList.Any(vl => vl == item.itemInformation.orderItemLineNumber))
@@ -1560,9 +1555,9 @@ namespace Brivalin
 
                 brivalin.redemptionIdSpecified = true;
 
-                // A null reference code converts to 0. An empty string throws here, because
-                // validation let it through as optional.
-                brivalin.redemptionId = Convert.ToInt64(request.returnDetails.returnInformation.originalTransactionReferenceCode);
+                // A null or empty reference code, which validation lets through as optional,
+                // becomes 0.
+                brivalin.redemptionId = string.IsNullOrEmpty(request.returnDetails.returnInformation.originalTransactionReferenceCode) ? 0 : Convert.ToInt64(request.returnDetails.returnInformation.originalTransactionReferenceCode);
 
                 brivalin.transactionId = request.returnDetails.returnInformation.invoiceId;
 
@@ -1579,10 +1574,9 @@ namespace Brivalin
                 // Duplicate Points for the Same OrderLineNo
                 foreach (Item item in request.returnDetails.items)
                 {
-                    // This is the same per-line grouping as in redemption, with the same
-                    // requirement for non-null pricing and item information on every item.
+                    // This is the same per-line grouping as in redemption.
                     var orderItemsGroupedByCount = from ita in request.returnDetails.items
-                                                   where ita.pricingInformation.billableComponents.Any(bc => bc.componentValueType == "POINTS")
+                                                   where ita.pricingInformation != null && ita.pricingInformation.billableComponents != null && ita.pricingInformation.billableComponents.Any(bc => bc.componentValueType == "POINTS")
                                                    && ita.itemInformation.orderItemLineNumber == item.itemInformation.orderItemLineNumber
                                                    group 1 by ita.itemInformation.orderItemLineNumber into grouped
                                                    select new { lineItemCount = grouped.Count() };
@@ -1602,7 +1596,7 @@ namespace Brivalin
                     }
                     else
                     {
-                        if (!item.pricingInformation.billableComponents.Any(bc => bc.componentValueType == "POINTS"))
+                        if (item.pricingInformation == null || item.pricingInformation.billableComponents == null || !item.pricingInformation.billableComponents.Any(bc => bc.componentValueType == "POINTS"))
                             continue;
 
                         if (distinctOrderItemLineNoList.Any(vl => vl == item.itemInformation.orderItemLineNumber))

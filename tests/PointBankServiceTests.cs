@@ -225,6 +225,45 @@ namespace Brivalin.Tests
             Assert.Equal(18, order.orderAmount);
             Assert.Equal(new[] { "WITHPOINTS 2 16", "ABCDEFGHIJKLMNOPQR 1 2" }, order.items.Select(i => i.productId + " " + i.productQuantity + " " + i.productPoints));
         }
+
+        [Fact]
+        public void ItemsWithoutPricing_CountAsHavingNoPoints()
+        {
+            Item sameLine = Item("NOTE", "1", "1");
+            Item ownLine = Item("CARD", "1", "2");
+            sameLine.pricingInformation = null;
+            ownLine.pricingInformation = null;
+            RedeemPointsSearchOptions redemption = Redemption("100001", 300, Item("GIFT", "1", "1", "POINTS", "300"), sameLine, ownLine);
+            CancelPointsSearchOptions cancel = Cancel("100001", null, 300);
+            ReturnPointsSearchOptions partialReturn = Return("100001", null, 100);
+
+            RedeemPointsSearchResult redeemed = bank.RedeemPoints(Data(redemption));
+            string reference = redeemed.transactionInformation.transactionReferenceCode;
+            cancel.cancelDetails.cancelInformation.originalTransactionReferenceCode = reference;
+            cancel.cancelDetails.items.Add(ownLine);
+            partialReturn.returnDetails.returnInformation.originalTransactionReferenceCode = bank.RedeemPoints(Data(Redemption("100001", 300))).transactionInformation.transactionReferenceCode;
+            partialReturn.returnDetails.items.Add(sameLine);
+
+            AssertStatus(ErrorFields.SUCCESS, redeemed.status);
+            Assert.Equal(new[] { "GIFT 300", "CARD 0" }, fixture.Bank.GetOrder(reference).items.Select(i => i.productId + " " + i.productPoints));
+            AssertStatus(ErrorFields.SUCCESS, bank.CancelPoints(Data(cancel)).status);
+            AssertStatus(ErrorFields.SUCCESS, bank.ReturnPoints(Data(partialReturn)).status);
+        }
+
+        [Fact]
+        public void ReturnPoints_WithAnEmptyReferenceCode_FindsTheRedemptionByOrder()
+        {
+            long before = Balance("100001");
+            RedeemPointsSearchOptions redemption = Redemption("100001", 500);
+            bank.RedeemPoints(Data(redemption));
+            ReturnPointsSearchOptions partialReturn = Return("100001", "", 200);
+            partialReturn.returnDetails.returnOrderInformation.originalOrderId = redemption.redemptionDetails.orderInformation.currentOrderId;
+
+            ReturnPointsSearchResult result = bank.ReturnPoints(Data(partialReturn));
+
+            AssertStatus(ErrorFields.SUCCESS, result.status);
+            Assert.Equal(before - 500 + 200, Balance("100001"));
+        }
         #endregion
 
         #region Helpers
