@@ -1933,7 +1933,7 @@ namespace Brivalin
                                 ContactNumber phone = new ContactNumber();
                                 // Home, business and mobile phones map to PhoneType values 0, 1
                                 // and 2. Empty numbers are left out, so the list may be empty.
-                                phone.phoneType = (PhoneType) 0;
+                                phone.phoneType = PhoneType.Home;
                                 phone.phoneNumber = pointBankResponse.memberProfile.homePhone;
                                 response.participant.contactInformation.contactInformation.contactNumbers.Add(phone);
                             }
@@ -1941,7 +1941,7 @@ namespace Brivalin
                             if (!string.IsNullOrEmpty(pointBankResponse.memberProfile.businessPhone))
                             {
                                 ContactNumber phone = new ContactNumber();
-                                phone.phoneType = (PhoneType)1;
+                                phone.phoneType = PhoneType.Business;
                                 phone.phoneNumber = pointBankResponse.memberProfile.businessPhone;
                                 response.participant.contactInformation.contactInformation.contactNumbers.Add(phone);
                             }
@@ -1949,7 +1949,7 @@ namespace Brivalin
                             if (!string.IsNullOrEmpty(pointBankResponse.memberProfile.mobilePhone))
                             {
                                 ContactNumber phone = new ContactNumber();
-                                phone.phoneType = (PhoneType)2;
+                                phone.phoneType = PhoneType.Mobile;
                                 phone.phoneNumber = pointBankResponse.memberProfile.mobilePhone;
                                 response.participant.contactInformation.contactInformation.contactNumbers.Add(phone);
                             }
@@ -2069,7 +2069,7 @@ namespace Brivalin
                                 ContactNumber phone = new ContactNumber();
                                 // Home, business and mobile map to PhoneType values 0, 1 and 2.
                                 // Empty numbers are left out.
-                                phone.phoneType = (PhoneType) 0;
+                                phone.phoneType = PhoneType.Home;
                                 phone.phoneNumber = pointBankResponse.memberProfile.homePhone;
                                 response.participant.contactInformation.contactInformation.contactNumbers.Add(phone);
                             }
@@ -2077,7 +2077,7 @@ namespace Brivalin
                             if (!string.IsNullOrEmpty(pointBankResponse.memberProfile.businessPhone))
                             {
                                 ContactNumber phone = new ContactNumber();
-                                phone.phoneType = (PhoneType)1;
+                                phone.phoneType = PhoneType.Business;
                                 phone.phoneNumber = pointBankResponse.memberProfile.businessPhone;
                                 response.participant.contactInformation.contactInformation.contactNumbers.Add(phone);
                             }
@@ -2085,7 +2085,7 @@ namespace Brivalin
                             if (!string.IsNullOrEmpty(pointBankResponse.memberProfile.mobilePhone))
                             {
                                 ContactNumber phone = new ContactNumber();
-                                phone.phoneType = (PhoneType)2;
+                                phone.phoneType = PhoneType.Mobile;
                                 phone.phoneNumber = pointBankResponse.memberProfile.mobilePhone;
                                 response.participant.contactInformation.contactInformation.contactNumbers.Add(phone);
                             }
