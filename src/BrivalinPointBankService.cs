@@ -1128,7 +1128,7 @@ namespace Brivalin
                     long otr;
                     // An empty or missing reference code passes. Only a non-empty value that does
                     // not parse as a long is rejected.
-                    if (!string.IsNullOrEmpty((request.returnDetails.returnInformation.originalTransactionReferenceCode)) && !long.TryParse(request.returnDetails.returnInformation.originalTransactionReferenceCode, out otr))
+                    if (!string.IsNullOrEmpty(request.returnDetails.returnInformation.originalTransactionReferenceCode) && !long.TryParse(request.returnDetails.returnInformation.originalTransactionReferenceCode, out otr))
                     {
                         ReturnPointsResponseHelper.AppendError(ErrorFields.INVALID_DATA_TYPE, new Dictionary<string, string>() { { "RequiredFieldName", "originalTransactionReferenceCode" } });
                         isValid = false;
@@ -1747,7 +1747,7 @@ namespace Brivalin
         /// </summary>
         private ServiceStatus PopulateStatus(string errorMessage, Dictionary<string, string> parameters, bool populateDetailedMessage)
         {
-            int iOut = 0;
+            int statusCode = 0;
             string detailedMessage;
             ServiceStatus status = null;
             try
@@ -1759,7 +1759,7 @@ namespace Brivalin
 
                 if (errorData.Length > 0)
                 {
-                    status.StatusCode = (long)(int.TryParse(errorData[0], out iOut) ? iOut : 0);
+                    status.StatusCode = int.TryParse(errorData[0], out statusCode) ? statusCode : 0;
 
                     if (populateDetailedMessage)
                     {
@@ -1772,7 +1772,7 @@ namespace Brivalin
                         {
                             foreach (KeyValuePair<string, string> parameter in parameters)
                             {
-                                detailedMessage = detailedMessage.Replace(string.Format("{0}", parameter.Key), parameter.Value);
+                                detailedMessage = detailedMessage.Replace(parameter.Key, parameter.Value);
                                 detailedMessage = detailedMessage.Replace("{", "");
                                 detailedMessage = detailedMessage.Replace("}", "");
                             }
